@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace StarCraftMinimapRadar.App;
+
+public partial class App : Application
+{
+}
