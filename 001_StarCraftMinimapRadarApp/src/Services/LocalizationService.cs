@@ -3,15 +3,6 @@ using System.Windows;
 namespace StarCraftMinimapRadar.App.Services;
 
 /// <summary>
-/// UI 표시 언어 정의.
-/// </summary>
-public enum AppLanguage
-{
-    Korean,
-    English,
-}
-
-/// <summary>
 /// UI 언어 전환 서비스 — `Strings.ko.xaml` / `Strings.en.xaml` ResourceDictionary 를
 /// Application.MergedDictionaries 에 토글하고 <see cref="LanguageChanged"/> 를 발행합니다.
 /// </summary>

@@ -19,7 +19,7 @@ public sealed class MinimapMonitor : IDisposable
     private bool _firstTick = true;
     public event Action<MinimapSnapshot, IReadOnlyList<MinimapAlert>>? Updated;
     public bool IsEnabled => _timer.IsEnabled;
-    public DetectionSensitivity Sensitivity { get; set; } = DetectionSensitivity.Normal;
+    public DetectionSensitivity Sensitivity { get; set; } = DetectionSensitivity.Balanced;
 
     public MinimapMonitor(ScreenCaptureService capture)
     {
@@ -68,15 +68,15 @@ public sealed class MinimapMonitor : IDisposable
         // against a blank or stale buffer.
         var res = MinimapAnalyzer.AnalyzeDeltaBgra(
             capture.Bgra,
-            prevMask: _firstTick ? null : _prevMask,
-            currentMask: _curMask!,
+            previousMask: _firstTick ? null : _prevMask,
+            outputMask: _curMask!,
             capture.Width, capture.Height, capture.Stride,
             baseRect,
             presenceMask: _presenceMask,
-            baseDetectMinR: 200, baseDetectMaxG: 150, baseDetectMaxB: 100,
-            unitDetectMinR: 100,
-            minClusterPixels: 16, minEnemyPixels: 12, maxEnemyPixels: 2,
-            kMove: preset.StaticThreshold, presenceIncrement: preset.PresenceIncrement, presenceDecay: preset.PresenceDecay);
+            minRed: 200, minRedKeep: 150, maxGreen: 100,
+            maxBlue: 100,
+            cellSize: 16, maxClusters: 12, minClusterWeight: 2,
+            staticThreshold: preset.StaticThreshold, presenceIncrement: preset.PresenceIncrement, presenceDecay: preset.PresenceDecay);
 
         // swap so current becomes previous for next tick (ping-pong buffer — no allocation per tick)
         (_prevMask, _curMask) = (_curMask, _prevMask);

@@ -19,7 +19,7 @@ public sealed class OverlaySettings
     public bool MinimapMonitorOn { get; set; }
     public int MovementThreshold { get; set; } = 4;
     public bool BaseMonitorEnabled { get; set; }
-    public DetectionSensitivity Sensitivity { get; set; } = DetectionSensitivity.Normal;
+    public DetectionSensitivity Sensitivity { get; set; } = DetectionSensitivity.Balanced;
 }
 
 /// <summary>

@@ -89,9 +89,9 @@ public partial class ControlPanelWindow : Window
             }
             foreach (var e in alerts)
             {
-                // Only base-movement alerts play the sound and flash the base rect. Other alert
+                // Only base-proximity alerts play the sound and flash the base rect. Other alert
                 // kinds are ignored here.
-                if (e.Kind == Core.Alerts.MinimapAlertKind.BaseMovement)
+                if (e.Kind == Core.Alerts.MinimapAlertKind.BaseProximity)
                 {
                     _sound.PlayCritical();
                     _highlight.FlashBaseRect();
