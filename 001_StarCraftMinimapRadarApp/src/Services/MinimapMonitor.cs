@@ -73,8 +73,7 @@ public sealed class MinimapMonitor : IDisposable
             capture.Width, capture.Height, capture.Stride,
             baseRect,
             presenceMask: _presenceMask,
-            minRed: 200, minRedKeep: 150, maxGreen: 100,
-            maxBlue: 100,
+            minRed: 200, minRedKeep: 150, maxGreen: 100, maxBlue: 100,
             cellSize: 16, maxClusters: 12, minClusterWeight: 2,
             staticThreshold: preset.StaticThreshold, presenceIncrement: preset.PresenceIncrement, presenceDecay: preset.PresenceDecay);
 
