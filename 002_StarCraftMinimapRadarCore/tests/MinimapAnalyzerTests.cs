@@ -38,11 +38,9 @@ public class MinimapAnalyzerTests
         }
 
         public MinimapAnalyzer.DeltaResult Analyze(byte[]? previous, byte[] output, HudRect? baseRect = null,
-            byte[]? presence = null, int minClusterWeight = 2, int maxClusters = 12,
-            byte staticThreshold = 100, byte presenceIncrement = 16) =>
+            byte[]? presence = null, int minClusterWeight = 2, int maxClusters = 12, byte presenceIncrement = 16) =>
             MinimapAnalyzer.AnalyzeDeltaBgra(Bgra, previous, output, Width, Height, Stride, baseRect, presence,
-                minClusterWeight: minClusterWeight, maxClusters: maxClusters,
-                staticThreshold: staticThreshold, presenceIncrement: presenceIncrement);
+                minClusterWeight: minClusterWeight, maxClusters: maxClusters, presenceIncrement: presenceIncrement);
     }
 
     [Fact]
@@ -96,10 +94,8 @@ public class MinimapAnalyzerTests
     [Fact]
     public void CountEnemyPixelsAppliesColourTestAndRejectsShortBuffer()
     {
-        var frame = new Frame(8, 2).Red(0, 0).Red(1, 0, r: 199).Red(2, 0, r: 200);
+        var frame = new Frame(8, 2).Red(0, 0).Red(1, 0, r: 199).Red(2, 0, r: 200).Red(3, 0);
         frame.Bgra[3 * 4 + 1] = 101; // green too high
-        frame.Bgra[3 * 4 + 2] = 255;
-        frame.Bgra[3 * 4] = 0;
 
         Assert.Equal(2, MinimapAnalyzer.CountEnemyPixelsBgra(frame.Bgra, 8, 2, frame.Stride));
         Assert.Equal(0, MinimapAnalyzer.CountEnemyPixelsBgra(frame.Bgra.AsSpan(0, frame.Stride), 8, 2, frame.Stride));
