@@ -144,8 +144,8 @@ public partial class ControlPanelWindow : Window
     private void RunPicker(string headline, Action<HudRect> onSelected)
     {
         // The panel, overlay and highlight are hidden so they don't cover the screen being picked.
-        // Only what was visible is restored, and the finally block restores it even if the dialog
-        // throws.
+        // Only what was visible is restored, the highlight only while monitoring is still on, and
+        // the finally block restores it even if the dialog throws.
         var wasOverlayVisible = _overlay.IsVisible;
         var wasHighlightVisible = _highlight.Visibility == Visibility.Visible;
         Hide();
@@ -165,7 +165,7 @@ public partial class ControlPanelWindow : Window
             Show();
             Activate();
             if (wasOverlayVisible) _overlay.Show();
-            if (wasHighlightVisible) _highlight.SetEnabled(true);
+            if (wasHighlightVisible) _highlight.SetEnabled(_vm.MonitorOn);
         }
     }
 
