@@ -11,7 +11,7 @@ namespace StarCraftMinimapRadar.App.Interop;
 [SupportedOSPlatform("windows6.1")]
 internal sealed class HotkeyManager : IDisposable
 {
-    public sealed record HotkeyBinding(string Id, ModifierKeys Modifiers, Key Key, Action Callback);
+    public sealed record HotkeyBinding(string Name, ModifierKeys Modifiers, Key Key, Action Callback);
 
     private readonly Window _host;
     private HwndSource? _source;
@@ -47,7 +47,7 @@ internal sealed class HotkeyManager : IDisposable
     {
         // Registering under an existing name first frees the old hotkey. Each registration takes a
         // fresh id from _nextId, and ids are never reused.
-        Unregister(binding.Id);
+        Unregister(binding.Name);
         if (_hwnd == IntPtr.Zero) Attach();
 
         // MOD_NOREPEAT keeps a held key combination from firing WM_HOTKEY repeatedly.
@@ -56,10 +56,10 @@ internal sealed class HotkeyManager : IDisposable
         int id = _nextId++;
         // If the system rejects the combination, for example because another window already holds
         // it, nothing is stored and false is returned.
-        if (!NativeMethods.RegisterHotKey(_hwnd, id, mods | NativeMethods.MOD_NOREPEAT, vk)) return false;
+        if (!NativeMethods.RegisterHotKey(_hwnd, id, mods, vk)) return false;
 
         _byId[id] = binding;
-        _idByName[binding.Id] = id;
+        _idByName[binding.Name] = id;
         return true;
     }
 
