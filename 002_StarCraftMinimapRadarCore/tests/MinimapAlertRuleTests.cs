@@ -22,7 +22,7 @@ public class MinimapAlertRuleTests
 
         Assert.Equal(MinimapAlertKind.EnemyMovement, alert.Kind);
         Assert.Equal(AlertSeverity.Warning, alert.Severity);
-        Assert.Equal(4, alert.ParamValue);
+        Assert.Equal(4, alert.PixelCount);
         Assert.Contains("+4", alert.Message);
     }
 
@@ -46,7 +46,7 @@ public class MinimapAlertRuleTests
         var alert = Assert.Single(rule.Evaluate(Snap(0, baseRed: 3)));
         Assert.Equal(MinimapAlertKind.BaseProximity, alert.Kind);
         Assert.Equal(AlertSeverity.Critical, alert.Severity);
-        Assert.Equal(3, alert.ParamValue);
+        Assert.Equal(3, alert.PixelCount);
 
         Assert.Empty(rule.Evaluate(Snap(0, baseRed: 8)));
         Assert.Empty(rule.Evaluate(Snap(0, baseRed: 2)));

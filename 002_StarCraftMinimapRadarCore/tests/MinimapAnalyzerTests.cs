@@ -223,7 +223,7 @@ public class MinimapAnalyzerTests
         var alerts = Tick(new Frame().Red(4, 4, 3, 3));
 
         Assert.Equal(new[] { MinimapAlertKind.EnemyMovement, MinimapAlertKind.BaseProximity }, alerts.Select(a => a.Kind));
-        Assert.Equal(9, alerts[1].ParamValue);
+        Assert.Equal(9, alerts[1].PixelCount);
         Assert.Equal(AlertSeverity.Critical, alerts[1].Severity);
     }
 }

@@ -185,8 +185,8 @@ public sealed class MinimapViewModel : ObservableObject
     /// <summary>알림 종류에 따른 사용자 향 해설을 만듭니다.</summary>
     private static string FormatAlert(MinimapAlert a) => a.Kind switch
     {
-        MinimapAlertKind.EnemyMovement => LocalizationService.F("Alert.EnemyMovement", a.ParamValue),
-        MinimapAlertKind.BaseProximity => LocalizationService.F("Alert.BaseProximity", a.ParamValue),
+        MinimapAlertKind.EnemyMovement => LocalizationService.F("Alert.EnemyMovement", a.PixelCount),
+        MinimapAlertKind.BaseProximity => LocalizationService.F("Alert.BaseProximity", a.PixelCount),
         _ => a.Message,
     };
 }

@@ -1,11 +1,11 @@
 namespace StarCraftMinimapRadar.Core.Alerts;
 
 /// <summary>
-/// ParamValue holds the pixel count that triggered the alert.
+/// PixelCount is the number of red pixels that triggered the alert.
 /// </summary>
 public sealed record MinimapAlert(
     MinimapAlertKind Kind,
-    int ParamValue,
+    int PixelCount,
     string Message,
     AlertSeverity Severity);
 
