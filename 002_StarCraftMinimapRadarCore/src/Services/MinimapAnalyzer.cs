@@ -109,7 +109,7 @@ public static class MinimapAnalyzer
     /// <param name="staticThreshold">이 값 이상 presence면 정적으로 간주해 점 추출에서 제외 (Standard 프리셋 기본 100).</param>
     /// <param name="presenceIncrement">빨강 판정된 프레임에서 추가 (Standard 프리셋 기본 16 → ~100ms 도달).</param>
     /// <param name="presenceDecay">빨강이 아닌 프레임에서 감소 (Standard 프리셋 기본 4 → ~400ms 후 완전 소거).</param>
-    // 색상 판정 분기(R 하한 / holdRed(R 하한) × G 상한 × B 상한 × newlyRed × prevRed) 때문에
+    // 색상 판정 분기(R 하한 / holdRed(R 하한) × G 상한 × B 상한 × isRed × prevRed) 때문에
     // 복잡도가 높다. 알고리즘이 본질적으로 분기이므로 임계값을 넘긴 것은 정당화된 예외.
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Complexity", "CA1502:Avoid excessive complexity",
         Justification = "Color/cluster thresholds branch by design; tests cover all paths.")]
@@ -193,18 +193,18 @@ public static class MinimapAnalyzer
                 // Hysteresis: a pixel that was red last frame stays red down to minRedKeep (150 by
                 // default). Without it, R wobbling around minRed would toggle the pixel and fire
                 // fresh movements.
-                var newlyRed = isRedCandidate && (prevRed ? rVal >= minRedKeep : rVal >= minRed);
+                var isRed = isRedCandidate && (prevRed ? rVal >= minRedKeep : rVal >= minRed);
 
                 // Written for every pixel, static or not, so this buffer can serve as the next
                 // frame's previousMask.
-                outputMask[pixelIndex] = (byte)(newlyRed ? 1 : 0);
+                outputMask[pixelIndex] = (byte)(isRed ? 1 : 0);
 
                 // presence 누적/감소 — 픽셀의 정적 여부 판정에 사용.
                 var isStatic = false;
                 if (hasPresence)
                 {
                     var presence = presenceMask![pixelIndex];
-                    if (newlyRed)
+                    if (isRed)
                     {
                         // Saturates at 255. With Standard (16 per red frame, threshold 100),
                         // presence is 96 after 6 frames and 112 on the 7th, which makes the pixel
@@ -228,7 +228,7 @@ public static class MinimapAnalyzer
                     isStatic = presence >= staticThreshold;
                 }
 
-                if (newlyRed)
+                if (isRed)
                 {
                     // Counted before the static test.
                     totalCount++;
