@@ -73,8 +73,10 @@ public sealed class MinimapMonitor : IDisposable
             capture.Width, capture.Height, capture.Stride,
             baseRect,
             presenceMask: _presenceMask,
-            minRed: 200, minRedKeep: 150, maxGreen: 100, maxBlue: 100,
-            cellSize: 16, maxClusters: 12, minClusterWeight: 2,
+            minRed: MinimapAnalyzer.DefaultMinRed, minRedKeep: MinimapAnalyzer.DefaultMinRedKeep,
+            maxGreen: MinimapAnalyzer.DefaultMaxGreen, maxBlue: MinimapAnalyzer.DefaultMaxBlue,
+            cellSize: MinimapAnalyzer.DefaultClusterCellSize, maxClusters: MinimapAnalyzer.DefaultMaxClusters,
+            minClusterWeight: MinimapAnalyzer.DefaultMinClusterWeight,
             staticThreshold: preset.StaticThreshold, presenceIncrement: preset.PresenceIncrement, presenceDecay: preset.PresenceDecay);
 
         // swap so current becomes previous for next tick (ping-pong buffer — no allocation per tick)

@@ -1,3 +1,5 @@
+using StarCraftMinimapRadar.Core.Services;
+
 namespace StarCraftMinimapRadar.Core.Models;
 
 public readonly record struct SensitivityPreset(
@@ -15,7 +17,9 @@ public static class DetectionSensitivityPresets
     {
         DetectionSensitivity.Sensitive    => new(180, 8, 8),
         DetectionSensitivity.Conservative => new(60, 24, 2),
-        _                                  => new(100, 16, 4), // Standard
+        _                                  => new(MinimapAnalyzer.DefaultStaticThreshold,
+                                                  MinimapAnalyzer.DefaultPresenceIncrement,
+                                                  MinimapAnalyzer.DefaultPresenceDecay), // Standard
     };
 
     public static string ToKoreanLabel(DetectionSensitivity s) => s switch
