@@ -165,7 +165,7 @@ public partial class MinimapCalibrationWindow : Window
         stack.Children.Add(hint);
         stack.Children.Add(info);
 
-        var panel = new Border
+        return new Border
         {
             Background = new SolidColorBrush(Color.FromRgb(0xFF, 0x95, 0x00)),
             BorderBrush = new SolidColorBrush(Color.FromRgb(0x11, 0x11, 0x11)),
@@ -174,7 +174,6 @@ public partial class MinimapCalibrationWindow : Window
             Child = stack,
             IsHitTestVisible = false // 마우스 이벤트는 Window가 받음
         };
-        return panel;
     }
 
     private void OnMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
